@@ -50,7 +50,7 @@ namespace PagamentiMSMQ
                 connessioni.Clear();
             }
 
-            logger.Trace("WebSocketServer avviato.");
+            logger.Trace("WebSocketServer arrestato.");
         }
 
         static GestoreWebSocket()

@@ -96,9 +96,7 @@ namespace PagamentiMSMQ
 			if (info.TipoCarta < 1 || info.TipoCarta > 3)
 				throw new Exception("Il campo 'TipoCarta' è obbligatorio e deve essere compreso tra 1 e 3.");
 			
-			// This check tests IdVenditore again, so Importo is never validated here and a zero or
-			// negative amount passes.
-			if (info.IdVenditore <= 0)
+			if (info.Importo <= 0)
 				throw new Exception("Il campo 'Importo' è obbligatorio e deve essere positivo.");
 		}
 	}
