@@ -86,13 +86,19 @@ namespace PagamentiMSMQ.Test
                     try { new TcpClient("localhost", 1800).Close(); break; }
                     catch (SocketException) when (i < 100) { Thread.Sleep(300); }
 
+                // A page that leaves before the payments arrive: the next one must still get them.
+                var ws = new ClientWebSocket();
+                ws.ConnectAsync(new Uri("ws://localhost:1800"), CancellationToken.None).Wait();
+                Assert.Empty(RiceviJson(ws)["Info"]);
+                ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
+
                 var codaRisposte = "Test" + Guid.NewGuid().ToString("N");
                 var client = Esegui("mono " + Client + " -n 2 -c " + codaRisposte);
                 Assert.Equal(2, Regex.Matches(client, "Inviato messaggio - id ").Count);
                 Assert.Equal(2, Regex.Matches(client, "ACK del messaggio ").Count);
                 Assert.Equal(2, Regex.Matches(client, @"Risposta al messaggio \S+: OK").Count);
 
-                var ws = new ClientWebSocket();
+                ws = new ClientWebSocket();
                 ws.ConnectAsync(new Uri("ws://localhost:1800"), CancellationToken.None).Wait();
                 Assert.Equal(new[] { 2, 1 }, RiceviJson(ws)["Info"].Select(p => (int)p["Id"]));
 

@@ -118,6 +118,8 @@ namespace PagamentiMSMQ
         {
             lock (mutex)
             {
+                /// Il DB è cambiato: la cache va riletta anche se ora nessuno è collegato.
+                cacheRecord = null;
                 foreach (IWebSocketConnection socket in connessioni) InviaRisposta(socket);
             }
         }
