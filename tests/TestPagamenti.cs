@@ -107,6 +107,9 @@ namespace PagamentiMSMQ.Test
                 var info = InfoPagamento.Test();
                 info.Importo = 0;
                 Assert.Equal(ErroreImporto, Invia(info, risposte));
+                // An amount that NUMERIC(9, 2) can't hold is not stored, and the reply says so.
+                info.Importo = 10000000;
+                Assert.Equal("Problemi durante la scrittura nel database.", Invia(info, risposte));
                 Assert.Equal("OK", Invia(InfoPagamento.Test(), risposte));
 
                 // The new payment is pushed within a second or two; the refused one was not stored.
@@ -183,6 +186,10 @@ namespace PagamentiMSMQ.Test
             Assert.Equal(123.46, letti[0].Importo);
             Assert.Equal(string.Format("{0:N2} EUR", 123.46), letti[0].ImportoValuta);
             Assert.InRange(DateTime.ParseExact(letti[0].Data, "dd/MM/yyyy HH:mm:ss", null), DateTime.Now.AddMinutes(-1), DateTime.Now);
+
+            // A database that can't be created is reported to the caller.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(NuovaCartella(), "manca"));
+            Assert.ThrowsAny<Exception>(() => db.Crea());
         }
 
         [Fact]

@@ -101,8 +101,8 @@ namespace PagamentiMSMQ
             {
                 if (UtilityDB.Instance.DbModificato || (cacheRecord == null))
                 {
-                    cacheRecord = UtilityDB.Instance.LeggiPagamentiRecenti();
                     UtilityDB.Instance.DbModificato = false;
+                    cacheRecord = UtilityDB.Instance.LeggiPagamentiRecenti();
                 }
 
                 RecordInvio invio = new RecordInvio();

@@ -18,7 +18,7 @@ namespace PagamentiMSMQ
             InitializeComponent();
         }
 
-        private void messageQueueInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void messageQueueInstaller1_BeforeInstall(object sender, InstallEventArgs e)
         {
             MessageQueueInstaller msmqInstaller = (MessageQueueInstaller)sender;
             AccessControlList list = new AccessControlList();
@@ -83,7 +83,7 @@ namespace PagamentiMSMQ
             this.messageQueueInstaller1.MaximumQueueSize = 4294967295L;
             this.messageQueueInstaller1.Path = ".\\Private$\\Pagamenti";
             this.messageQueueInstaller1.Committed += new System.Configuration.Install.InstallEventHandler(this.messageQueueInstaller1_Committed);
-            this.messageQueueInstaller1.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.messageQueueInstaller1_AfterInstall);
+            this.messageQueueInstaller1.BeforeInstall += new System.Configuration.Install.InstallEventHandler(this.messageQueueInstaller1_BeforeInstall);
 
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {
             this.serviceProcessInstaller1,

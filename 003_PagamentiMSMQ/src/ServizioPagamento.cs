@@ -69,7 +69,8 @@ namespace PagamentiMSMQ
                 {
                     if (UtilityDB.Instance.ScriviPagamento(pagamento) == false)
                     {
-                        logger.Trace("Problemi durante la scrittura nel database.");
+                        errore = "Problemi durante la scrittura nel database.";
+                        logger.Trace(errore);
                     }
                     else
                     {
@@ -95,13 +96,15 @@ namespace PagamentiMSMQ
                         logger.Error("Errore durante l'invio della risposta: {0}", exc.Message);
                     }
                 }
-
-                /// La ricezione viene effettuata in forma asincrona.
-                coda.BeginReceive();
             }
             catch (Exception excp)
             {
                 logger.Error(excp);
+            }
+            finally
+            {
+                /// La ricezione viene effettuata in forma asincrona, anche dopo un errore.
+                coda.BeginReceive();
             }
         }
 

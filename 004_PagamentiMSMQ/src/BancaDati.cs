@@ -291,7 +291,7 @@ namespace PagamentiMSMQ
 
 		/// <summary>
 		/// With eliminaSePresente false, an existing file is kept as it is. Every exception is
-		/// swallowed, so a failed create surfaces later when the connection is opened.
+		/// logged and reaches the caller; from the constructor, UtilityDB.Instance then throws.
 		/// </summary>
 		public void Crea(bool eliminaSePresente = false)
 		{
@@ -311,7 +311,10 @@ namespace PagamentiMSMQ
 
 				var engine = new SqlCeEngine(ConnStr);
 
-				engine.CreateDatabase();
+				using ( engine )
+				{
+					engine.CreateDatabase();
+				}
 
 				var conn = new SqlCeConnection(ConnStr);
 
@@ -338,8 +341,10 @@ namespace PagamentiMSMQ
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				logger.Error(e);
+				throw;
 			}
 		}
 
@@ -457,14 +462,14 @@ namespace PagamentiMSMQ
 			// nothing has been written.
 			if ( DbModificato )
 			{
+				// The flag is cleared before the handlers run. A write that sets it while handlers
+				// are still running is signalled on the next tick.
+				DbModificato = false;
+
 				var handler = notificaNuovaRevisione;
 
 				if ( handler != null )
 					handler(this, EventArgs.Empty);
-				
-				// The flag is cleared after the handlers run. A write that sets it while handlers
-				// are still running is lost and raises no notification.
-				DbModificato = false;
 			}
 		}
 

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Data.SqlServerCe
 {
-    public class SqlCeEngine
+    public class SqlCeEngine : IDisposable
     {
         private readonly string connStr;
 
@@ -28,6 +28,8 @@ namespace System.Data.SqlServerCe
                 throw new IOException("Il database esiste già: " + nomeFile);
             SqliteConnection.CreateFile(nomeFile);
         }
+
+        public void Dispose() { }
     }
 
     public class SqlCeConnection : IDisposable
