@@ -112,7 +112,7 @@ namespace PagamentiMSMQ.Test
                 Assert.Equal("Problemi durante la scrittura nel database.", Invia(info, risposte));
                 Assert.Equal("OK", Invia(InfoPagamento.Test(), risposte));
 
-                // The new payment is pushed within a second or two; the refused one was not stored.
+                // The new payment is pushed within a second or two; the refused ones were not stored.
                 JObject invio;
                 while ((invio = RiceviJson(ws))["Info"].Count() == 2) { }
                 Assert.Equal(new[] { 3, 2, 1 }, invio["Info"].Select(p => (int)p["Id"]));
