@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-SERVIZIO=003_PagamentiMSMQ/bin/Debug/net48
+SERVIZIO=ServizioPagamento/bin/Debug/net48
 
 # Avvia RabbitMQ, se non è già in funzione.
 rabbitmq() {
@@ -36,7 +36,7 @@ http {
     server {
         listen ${2:-8080};
         access_log off;
-        root $PWD/001_ReportPagamenti;
+        root $PWD/ReportPagamenti;
         index Default.aspx;
         location / {
             include /etc/nginx/fastcgi.conf;
@@ -47,7 +47,7 @@ http {
 EOF
         trap 'kill $(jobs -p)' EXIT
         trap exit TERM INT
-        (umask 0; exec fastcgi-mono-server4 /applications=/:$PWD/001_ReportPagamenti /socket=unix:$DIR/fastcgi.sock) &
+        (umask 0; exec fastcgi-mono-server4 /applications=/:$PWD/ReportPagamenti /socket=unix:$DIR/fastcgi.sock) &
         nginx -c $DIR/nginx.conf &
         wait ;;
     installa)

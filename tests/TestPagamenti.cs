@@ -20,7 +20,7 @@ namespace PagamentiMSMQ.Test
     public class TestPagamenti
     {
         private static readonly string Radice = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        private static readonly string Client = Path.Combine(Radice, "002_PagamentiMSMQ/bin/Debug/net48/PagamentiMSMQ.exe");
+        private static readonly string Client = Path.Combine(Radice, "PagamentiMSMQ/bin/Debug/net48/PagamentiMSMQ.exe");
         private const string ErroreImporto = "Il campo 'Importo' è obbligatorio e deve essere positivo.";
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace PagamentiMSMQ.Test
         {
             Esegui("rabbitmqctl purge_queue pagamenti");
             var dir = NuovaCartella();
-            var servizio = Avvia("mono-service --no-daemon -d:003_PagamentiMSMQ/bin/Debug/net48 -l:" + dir + "/lock ServizioPagamento.exe", dir);
+            var servizio = Avvia("mono-service --no-daemon -d:ServizioPagamento/bin/Debug/net48 -l:" + dir + "/lock ServizioPagamento.exe", dir);
             try
             {
                 for (int i = 0; ; i++)
