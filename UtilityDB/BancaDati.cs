@@ -5,7 +5,6 @@ using System.Data.SqlServerCe;
 using System.Text;
 using System.Linq;
 using System.IO;
-using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using NLog;
@@ -144,53 +143,26 @@ namespace PagamentiMSMQ
 		{
 			get
 			{
-				bool locked = false;
-
-				try
+				lock ( mutexModifica )
 				{
-					Monitor.Enter(mutexModifica, ref locked);
-
 					return flagDbModificato;
-				}
-				finally
-				{
-					if ( locked )
-						Monitor.Exit(mutexModifica);
 				}
 			}
 			
 			set
 			{
-				bool locked = false;
-
-				try
+				lock ( mutexModifica )
 				{
-					Monitor.Enter(mutexModifica, ref locked);
-
 					flagDbModificato = value;
 				}
-				finally
-				{
-					if ( locked )
-						Monitor.Exit(mutexModifica);
-				}			
 			}
 		}
 		
 		private void NuovaRevisione()
 		{
-			bool locked = false;
-
-			try
+			lock ( mutexModifica )
 			{
-				Monitor.Enter(mutexModifica, ref locked);
-
 				flagDbModificato = true;
-			}
-			finally
-			{
-				if ( locked )
-					Monitor.Exit(mutexModifica);
 			}
 		}
 
