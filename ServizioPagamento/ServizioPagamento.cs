@@ -122,7 +122,7 @@ namespace PagamentiMSMQ
         {
             this.coda = new System.Messaging.MessageQueue();
 
-            coda.Formatter = (IMessageFormatter)new XmlMessageFormatter(new string[] { "PagamentiMSMQ.InfoPagamento, UtilityDB" });
+            coda.Formatter = new XmlMessageFormatter(new string[] { "PagamentiMSMQ.InfoPagamento, UtilityDB" });
             this.coda.MessageReadPropertyFilter.LookupId = true;
             this.coda.MessageReadPropertyFilter.Recoverable = true;
             coda.Path = @".\Private$\Pagamenti";

@@ -198,9 +198,7 @@ namespace PagamentiMSMQ
 				// Per-user folder, so each Windows user gets a separate database.
 				var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-				var nomeFile = path + @"\Pagamenti.sdf";
-
-				return nomeFile;
+				return path + @"\Pagamenti.sdf";
 			}
 		}
 
@@ -209,9 +207,7 @@ namespace PagamentiMSMQ
 			get
 			{
 				// Case Sensitive=True makes string comparisons in queries case-sensitive.
-				var connStr = string.Format(@"Data Source={0}; Case Sensitive=True;", NomeFile);
-
-				return connStr;
+				return string.Format(@"Data Source={0}; Case Sensitive=True;", NomeFile);
 			}
 		}
 
