@@ -79,8 +79,8 @@ namespace PagamentiMSMQ
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
 
             this.messageQueueInstaller1.BasePriority = 0;
-            this.messageQueueInstaller1.MaximumJournalSize = 4294967295L;
-            this.messageQueueInstaller1.MaximumQueueSize = 4294967295L;
+            this.messageQueueInstaller1.MaximumJournalSize = MessageQueue.InfiniteQueueSize;
+            this.messageQueueInstaller1.MaximumQueueSize = MessageQueue.InfiniteQueueSize;
             this.messageQueueInstaller1.Path = ".\\Private$\\Pagamenti";
             this.messageQueueInstaller1.Committed += new System.Configuration.Install.InstallEventHandler(this.messageQueueInstaller1_Committed);
             this.messageQueueInstaller1.BeforeInstall += new System.Configuration.Install.InstallEventHandler(this.messageQueueInstaller1_BeforeInstall);

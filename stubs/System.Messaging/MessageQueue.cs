@@ -112,6 +112,8 @@ namespace System.Messaging
 
     public class MessageQueue
     {
+        public static readonly long InfiniteQueueSize = uint.MaxValue;
+
         // One channel for each host, shared under its lock.
         private static readonly Dictionary<string, IModel> canali = new Dictionary<string, IModel>();
         private bool dichiarata = false;
